@@ -20,10 +20,8 @@ using osu.Framework.Graphics.Containers;
 
 namespace Selterel.LazerPatch
 {
-    public static class SelterelNativeOverlay
+    public static partial class SelterelNativeOverlay
     {
-        public const string ApiRoot = "http://127.0.0.1:5123";
-        internal const string PresenceApiRoot = "https://presence.example/api";
         /// <summary>
         /// One client serves the whole process: it uses no proxy, follows redirects and cuts every
         /// request off after 8 seconds.
@@ -171,114 +169,6 @@ namespace Selterel.LazerPatch
                 }
             }
             Dbg("api-probe done");
-        }
-
-        public static bool TryShow(object overlay, string path)
-        {
-            var au = overlay as Container;
-            // A non-container overlay is left untouched and reported as not shown.
-            if (au == null) return false;
-            try
-            {
-                lock (Gate)
-                {
-                    // A previous shell is detached and disposed before the new one is built.
-                    if (_shell != null)
-                    {
-                        try { if (_shell.Parent is Container p) p.Remove(_shell, true); } catch { }
-                        _shell = null;
-                    }
-
-                    Container host = au;
-                    try
-                    {
-                        // The shell goes into the overlay's content field when there is one,
-                        // otherwise into the overlay itself.
-                        var f = overlay.GetType().GetField("content", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.FlattenHierarchy);
-                        if (f == null)
-                        {
-                            // search base types explicitly
-                            var bt = overlay.GetType().BaseType;
-                            // FlattenHierarchy does not return private instance fields declared on
-                            // a base class, so each base type is searched directly.
-                            while (bt != null && f == null)
-                            {
-                                f = bt.GetField("content", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                                bt = bt.BaseType;
-                            }
-                        }
-                        if (f?.GetValue(overlay) is Container cc) host = cc;
-                    }
-                    catch { }
-
-                    // Dim (not remove) stock children so overlay bookkeeping (contentLoaded,
-                    // API state etc.) keeps working without painting stock underneath.
-                    DimStockChildren(host);
-
-                    // float.MinValue depth puts the shell in front of every sibling, and
-                    // AlwaysPresent keeps it updating even at zero alpha.
-                    var shell = new SelterelShell(HideHost) { Depth = float.MinValue, AlwaysPresent = true };
-                    host.Add(shell);
-                    _shell = shell;
-                    // Recorded so HideHost can later remove this shell and hide this overlay.
-                    _lastOverlay = new WeakReference<object>(overlay);
-                    shell.Navigate(path, true);
-                    Dbg($"native show path={path} type={overlay.GetType().FullName} host={host.GetType().Name}");
-                    // For these overlays, the later Child replacement detaches the shell that was
-                    // just added to host.
-                    if (IsTabbedOverlay(overlay))
-                    {
-                        ScheduleTabbedReplacement(overlay, path);
-                    }
-                    // Route probing runs only when the variable is exactly "1".
-                    if (string.Equals(Environment.GetEnvironmentVariable("SELTEREL_NATIVE_PROBE"), "1", StringComparison.Ordinal))
-                    {
-                        shell.ScheduleRouteProbe();
-                    }
-                    return true;
-                }
-            }
-            catch (Exception ex)
-            {
-                Dbg("TryShow failed: " + ex);
-                return false;
-            }
-        }
-
-        public static void HideHost()
-        {
-            try
-            {
-                // The target is read before the lock is taken, so Hide runs after Gate has been
-                // released.
-                object captured = null;
-                if (_lastOverlay != null && _lastOverlay.TryGetTarget(out var o)) captured = o;
-
-                lock (Gate)
-                {
-                    if (_shell != null)
-                    {
-                        try
-                        {
-                            if (_shell.Parent is Container p) p.Remove(_shell, true);
-                        }
-                        catch { }
-                        _shell = null;
-                    }
-                }
-
-                if (captured != null)
-                {
-                    // Only a parameterless Hide is looked up. If the type has none, nothing is
-                    // called.
-                    var hide = captured.GetType().GetMethod("Hide", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                    hide?.Invoke(captured, null);
-                }
-            }
-            catch (Exception ex)
-            {
-                Dbg("HideHost: " + ex.Message);
-            }
         }
 
         private static void DimStockChildren(Container host)

@@ -75,18 +75,4 @@ namespace Selterel.NativeUi
             }
         }
     }
-
-    public static class SelterelThemeSettingsPatch
-    {
-        public static System.Collections.Generic.IEnumerable<SettingsSection> AddSection(System.Collections.Generic.IEnumerable<SettingsSection> sections)
-        {
-            // Any other sequence type is returned unchanged, so the section does not appear.
-            if (sections is System.Collections.Generic.List<SettingsSection> list)
-            {
-                list.Insert(0, new SelterelThemeSection());
-            }
-
-            return sections;
-        }
-    }
 }
