@@ -74,7 +74,9 @@ namespace osu.Framework.Graphics
         public LoadState LoadState { get; private set; }
         public Container Parent { get; internal set; }
 
-        /// <summary>Queues the action for this drawable's next frame; any thread may call it.</summary>
+        /// <summary>
+        /// Queues the action for this drawable's next frame; any thread may call it.
+        /// </summary>
         protected internal void Schedule(Action action)
         {
             lock (scheduled)
@@ -127,7 +129,9 @@ namespace osu.Framework.Graphics
             Update();
         }
 
-        /// <summary>Queues what is posted from the frame thread's awaits for its next frame.</summary>
+        /// <summary>
+        /// Queues what is posted from the frame thread's awaits for its next frame.
+        /// </summary>
         private sealed class FrameContext : SynchronizationContext
         {
             public static readonly FrameContext Instance = new FrameContext();
@@ -253,7 +257,9 @@ namespace osu.Framework.Graphics.Containers
         public Dimension[] ColumnDimensions { get; set; }
         public Dimension[] RowDimensions { get; set; }
 
-        /// <summary>The cells, row by row; each one becomes a child.</summary>
+        /// <summary>
+        /// The cells, row by row; each one becomes a child.
+        /// </summary>
         public Drawable[][] Content
         {
             set => Children = value.SelectMany(row => row).Where(cell => cell != null).ToArray();
@@ -310,12 +316,16 @@ namespace osu.Framework.Graphics.Sprites
 
 namespace osu.Framework.Graphics.Textures
 {
-    /// <summary>A blank texture: nothing is drawn.</summary>
+    /// <summary>
+    /// A blank texture: nothing is drawn.
+    /// </summary>
     public class Texture
     {
     }
 
-    /// <summary>Gives a blank texture for any address and downloads nothing.</summary>
+    /// <summary>
+    /// Gives a blank texture for any address and downloads nothing.
+    /// </summary>
     public class LargeTextureStore
     {
         public Texture Get(string url) => new Texture();
@@ -345,7 +355,9 @@ namespace osu.Framework.Graphics.UserInterface
         {
         }
 
-        /// <summary>Enter commits the text.</summary>
+        /// <summary>
+        /// Enter commits the text.
+        /// </summary>
         protected override bool OnKeyDown(KeyDownEvent e)
         {
             if (e.Key != Key.Enter)
@@ -371,7 +383,9 @@ namespace osu.Framework.Input.Events
 
 namespace osu.Framework.Allocation
 {
-    /// <summary>Marks the method that a drawable's first frame runs once, with its dependencies.</summary>
+    /// <summary>
+    /// Marks the method that a drawable's first frame runs once, with its dependencies.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Method)]
     public class BackgroundDependencyLoaderAttribute : Attribute
     {
@@ -400,7 +414,9 @@ namespace osu.Framework.Bindables
             value = defaultValue;
         }
 
-        /// <summary>Each change calls every handler with the new value.</summary>
+        /// <summary>
+        /// Each change calls every handler with the new value.
+        /// </summary>
         public T Value
         {
             get => value;

@@ -45,7 +45,9 @@ namespace osu.Game.Overlays.Settings
         public LocalisableString LabelText { get; set; }
         public Bindable<T> Current { get; set; } = new Bindable<T>();
 
-        /// <summary>The text shown under the dropdown, kept where it can be read.</summary>
+        /// <summary>
+        /// The text shown under the dropdown, kept where it can be read.
+        /// </summary>
         public string NoticeText { get; private set; }
 
         public void SetNoticeText(string text) => NoticeText = text;
@@ -54,7 +56,9 @@ namespace osu.Game.Overlays.Settings
 
 namespace osu.Game.Overlays
 {
-    /// <summary>Tabbed overlays: the game fills them by setting Child from its update thread.</summary>
+    /// <summary>
+    /// Tabbed overlays: the game fills them by setting Child from its update thread.
+    /// </summary>
     public class RankingsOverlay : Container
     {
         public RankingsOverlay()
@@ -79,7 +83,9 @@ namespace osu.Game.Overlays
         }
     }
 
-    /// <summary>Overlays that hold their stock children in a private container of this base type.</summary>
+    /// <summary>
+    /// Overlays that hold their stock children in a private container of this base type.
+    /// </summary>
     public abstract class OnlineOverlay : Container
     {
         private readonly Container content;
@@ -105,7 +111,9 @@ namespace osu.Game.Overlays
         {
         }
 
-        /// <summary>The beatmap and set that the overlay was last asked to show.</summary>
+        /// <summary>
+        /// The beatmap and set that the overlay was last asked to show.
+        /// </summary>
         public int RequestedBeatmapId { get; private set; }
         public int RequestedBeatmapSetId { get; private set; }
 
@@ -133,7 +141,9 @@ namespace osu.Game.Screens.Select
         public Bindable<WorkingBeatmap> Beatmap { get; } = new Bindable<WorkingBeatmap>();
     }
 
-    /// <summary>The song select's beatmap-set panel, whose context menu the patch extends.</summary>
+    /// <summary>
+    /// The song select's beatmap-set panel, whose context menu the patch extends.
+    /// </summary>
     public class BeatmapSetPanel
     {
         private readonly GroupedBeatmapSet groupedBeatmapSet;
