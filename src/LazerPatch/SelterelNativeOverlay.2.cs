@@ -25,7 +25,17 @@ namespace Selterel.LazerPatch;
 
 public static partial class SelterelNativeOverlay
 {
-    internal const string PresenceApiRoot = "https://game.example/api";
+    internal static string PresenceApiRoot
+    {
+        get
+        {
+            // A non-blank SELTEREL_PRESENCE_API_ROOT wins, trimmed as ApiRoot's setting is.
+            var overridden = Environment.GetEnvironmentVariable("SELTEREL_PRESENCE_API_ROOT");
+            if (!string.IsNullOrWhiteSpace(overridden))
+                return overridden.TrimEnd('/');
+            return "https://game.example/api";
+        }
+    }
 
     public static string ApiRoot
     {

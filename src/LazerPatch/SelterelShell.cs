@@ -1003,7 +1003,7 @@ namespace Selterel.LazerPatch
 
             if (_dashboardTab == "online")
             {
-                var statusJson = await SelterelNativeOverlay.GetStringAsync("https://game-server.example/api/status?detailed=true&includeRecentUsers=true", ct).ConfigureAwait(false);
+                var statusJson = await SelterelNativeOverlay.GetStringAsync(SelterelNativeOverlay.PresenceApiRoot + "/status?detailed=true&includeRecentUsers=true", ct).ConfigureAwait(false);
                 if (ct.IsCancellationRequested)
                     return;
 
