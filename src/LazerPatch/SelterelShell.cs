@@ -1376,7 +1376,7 @@ namespace Selterel.LazerPatch
                                 ProfileCard("Performance", new Drawable[]
                                 {
                                     new SpriteText { Text = $"{pp:0}pp", Colour = SelterelNativeOverlay.Cyan, Font = new FontUsage(size: 30f) },
-                                    new SpriteText { Text = $"{accuracy:0.00}% accuracy · {playCount:N0} plays", Colour = SelterelNativeOverlay.Muted, Font = new FontUsage(size: 13f) },
+                                    new SpriteText { Text = $"{FormatAcc(accuracy)} accuracy · {playCount:N0} plays", Colour = SelterelNativeOverlay.Muted, Font = new FontUsage(size: 13f) },
                                     ProfileGraph(graphJson),
                                 }, 320),
                                 ProfileCard("About", new Drawable[]
