@@ -12,7 +12,7 @@ using osu.Game.Overlays;
 
 namespace osu.Game.Graphics.UserInterface
 {
-    public enum MenuItemType { Standard, Highlighted, Destructive }
+    public enum MenuItemType { Standard }
 
     public class OsuMenuItem : MenuItem
     {

@@ -109,7 +109,7 @@ public sealed class Screen
                     changes++;
                     replaced.Restart();
                 }
-                return changes > 0 && replaced.Elapsed > TimeSpan.FromSeconds(1);
+                return changes > 0 && replaced.Elapsed > TimeSpan.FromSeconds(1.5);
             });
         }
         screen.Loaded();
