@@ -19,9 +19,11 @@ var gate = new object();
 
 bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
+bool InScope(Play play, string mode, string family) =>
+    Same(play.Mode, mode) && (string.IsNullOrEmpty(family) || Same(play.ClientFamily, family));
+
 IEnumerable<Play> PlaysOf(int userId, string mode, string family, DateTime? until = null) =>
-    data.Scores.Where(s => s.UserId == userId && Same(s.Mode, mode)
-        && (string.IsNullOrEmpty(family) || Same(s.ClientFamily, family)) && (until == null || s.PlayedAt <= until));
+    data.Scores.Where(s => s.UserId == userId && InScope(s, mode, family) && (until == null || s.PlayedAt <= until));
 
 // The best play on each beatmap, highest pp first; pp is their sum weighted by 0.95 per place.
 List<Play> BestPerBeatmap(IEnumerable<Play> plays) =>
@@ -32,11 +34,11 @@ double Pp(IEnumerable<Play> plays) => BestPerBeatmap(plays).Select((p, i) => p.P
 long RankedScore(IEnumerable<Play> plays) => plays.GroupBy(p => p.BeatmapId).Sum(g => g.Max(p => p.Score));
 
 // The players with plays in the mode and family, by pp; as things stood at a time when one is given.
-List<(Player Player, double Pp)> Ranking(string mode, string family, DateTime? until = null) =>
+List<(Player Player, List<Play> Plays, double Pp)> Ranking(string mode, string family, DateTime? until = null) =>
     data.Players.Select(p => (Player: p, Plays: PlaysOf(p.UserId, mode, family, until).ToList()))
-        .Where(x => x.Plays.Count > 0).Select(x => (x.Player, Pp(x.Plays))).OrderByDescending(x => x.Item2).ToList();
+        .Where(x => x.Plays.Count > 0).Select(x => (x.Player, x.Plays, Pp(x.Plays))).OrderByDescending(x => x.Item3).ToList();
 
-int RankIn(List<(Player Player, double Pp)> ranking, int userId) => ranking.FindIndex(x => x.Player.UserId == userId) + 1;
+int RankIn(List<(Player Player, List<Play> Plays, double Pp)> ranking, int userId) => ranking.FindIndex(x => x.Player.UserId == userId) + 1;
 
 object Stats(Player player, string mode, string family)
 {
@@ -87,8 +89,7 @@ object BeatmapJson(BeatmapSet set, Beatmap b) => new
 
 app.MapGet("/user/leaderboard", (string mode, string type, int? page, int? limit, string? client_family) =>
 {
-    var entries = data.Players.Select(p => (Player: p, Plays: PlaysOf(p.UserId, mode, client_family).ToList())).Where(x => x.Plays.Count > 0)
-        .Select(x => (x.Player, Pp: Pp(x.Plays), Score: RankedScore(x.Plays), x.Plays)).ToList();
+    var entries = Ranking(mode, client_family).Select(x => (x.Player, x.Pp, Score: RankedScore(x.Plays), x.Plays)).ToList();
     var sorted = Same(type, "Score") ? entries.OrderByDescending(x => x.Score) : entries.OrderByDescending(x => x.Pp);
     return new
     {
@@ -132,8 +133,7 @@ app.MapGet("/user/{id:int}/scores", (int id, string mode, string type, int? page
         "Recent" => plays.OrderByDescending(p => p.PlayedAt).ToList(),
         // First places: the player's best score on a beatmap is the best anyone has on it.
         "Top" => plays.GroupBy(p => p.BeatmapId).Select(g => g.MaxBy(p => p.Score))
-            .Where(best => data.Scores.Where(s => s.BeatmapId == best.BeatmapId && Same(s.Mode, mode)
-                && (string.IsNullOrEmpty(client_family) || Same(s.ClientFamily, client_family))).All(s => s.Score <= best.Score))
+            .Where(best => data.Scores.Where(s => s.BeatmapId == best.BeatmapId && InScope(s, mode, client_family)).All(s => s.Score <= best.Score))
             .OrderByDescending(p => p.PerformancePoints).ToList(),
         _ => BestPerBeatmap(plays),
     };
@@ -146,14 +146,17 @@ app.MapGet("/user/{id:int}/{mode}", (int id, string mode, string? client_family)
 app.MapGet("/beatmap/{id:int}", (int id) =>
     FindBeatmap(id) is ({ } set, { } b) ? Results.Ok(BeatmapJson(set, b)) : Results.NotFound());
 
-app.MapGet("/beatmapset/{id:int}", (int id) =>
-    data.Beatmapsets.FirstOrDefault(s => s.Id == id) is { } set ? Results.Ok(SetJson(set, set.Beatmaps[0].Status)) : Results.NotFound());
+IResult SetById(int id) =>
+    data.Beatmapsets.FirstOrDefault(s => s.Id == id) is { } set ? Results.Ok(SetJson(set, set.Beatmaps[0].Status)) : Results.NotFound();
+
+bool MayEditStatus(int userId) => data.Players.Any(p => p.UserId == userId && p.CanEditBeatmaps);
+
+app.MapGet("/beatmapset/{id:int}", SetById);
 
 app.MapGet("/api/v2/beatmapsets/search", () =>
     new { Beatmapsets = data.Beatmapsets.Select(s => new { s.Id, s.Artist, s.Title, s.Creator, Status = StatusName(s.Beatmaps[0].Status) }) });
 
-app.MapGet("/api/v2/beatmapsets/{id:int}", (int id) =>
-    data.Beatmapsets.FirstOrDefault(s => s.Id == id) is { } set ? Results.Ok(SetJson(set, set.Beatmaps[0].Status)) : Results.NotFound());
+app.MapGet("/api/v2/beatmapsets/{id:int}", SetById);
 
 app.MapGet("/api/v2/beatmapsets/lookup", (int beatmap_id) =>
     FindBeatmap(beatmap_id) is ({ } set, { } b) ? Results.Ok(SetJson(set, b.Status)) : Results.NotFound());
@@ -162,11 +165,11 @@ app.MapGet("/api/v2/beatmaps/lookup", (int id) =>
     FindBeatmap(id) is ({ } set, { } b) ? Results.Ok(BeatmapJson(set, b)) : Results.NotFound());
 
 app.MapGet("/api/bat/beatmaps/{id:int}/permissions", (int id, int user_id) =>
-    new { Allowed = data.Players.Any(p => p.UserId == user_id && p.CanEditBeatmaps) });
+    new { Allowed = MayEditStatus(user_id) });
 
 app.MapPut("/api/bat/beatmaps/{id:int}/status", (int id, StatusChange change) =>
 {
-    if (!data.Players.Any(p => p.UserId == change.UserId && p.CanEditBeatmaps))
+    if (!MayEditStatus(change.UserId))
         return Results.StatusCode(StatusCodes.Status403Forbidden);
     if (StatusName(change.Status) == "wip")
         return Results.BadRequest();
