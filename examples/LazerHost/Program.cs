@@ -38,7 +38,7 @@ if (!SelterelNativeOverlay.TryShow(overlay, path))
     return 1;
 }
 
-// A tabbed overlay has its shell replaced a few times: the page counts once that has stopped.
+// A tabbed overlay has its shell replaced after it loads: the page counts once that has stopped.
 var tabbed = overlay is RankingsOverlay or BeatmapListingOverlay or DashboardOverlay;
 var shell = overlay.Children[^1];
 var replacedAt = TimeSpan.Zero;

@@ -2,7 +2,7 @@
  * Overlays the game's online panels with a SelterelShell navigated to a path, and adds a Ranked
  * status context-menu entry for users whose permission check against the local service returned
  * allowed. TryShow hides the overlay's stock children and adds the shell on top. For tabbed
- * overlays it also repeatedly swaps the overlay's Child for a fresh shell through the overlay's
+ * overlays it also keeps a fresh shell as the overlay's Child, swapped in through the overlay's
  * own Schedule. Every shell swap goes through one static slot guarded by Gate. HideHost clears
  * that slot and calls Hide on the last overlay through a weak reference. All network calls share
  * one HttpClient, and failures are logged to a file rather than thrown.
@@ -251,8 +251,8 @@ namespace Selterel.LazerPatch
         private static async void ScheduleTabbedReplacement(object overlay, string path)
         {
             // Ten attempts 300 ms apart mean a replacement is scheduled at roughly 0.3 s, 0.6 s,
-            // and so on up to 3 s after TryShow. Each attempt schedules a new replacement, and
-            // each one displaces the previous shell.
+            // and so on up to 3 s after TryShow. Each attempt schedules a replacement, which puts
+            // a new shell in only where the overlay no longer shows the current one.
             for (int attempt = 0; attempt < 10; attempt++)
             {
                 // After ConfigureAwait(false) this continues on a pool thread, so the replacement
@@ -296,6 +296,13 @@ namespace Selterel.LazerPatch
 
                 lock (Gate)
                 {
+                    // A shell that was closed or moved to another overlay since is not brought back,
+                    // and one that is still the overlay's Child keeps the page the user went to.
+                    if (_shell == null || _lastOverlay == null || !_lastOverlay.TryGetTarget(out var tracked) || !ReferenceEquals(tracked, overlay))
+                        return;
+                    if (overlay is Container host && host.Children.Count == 1 && ReferenceEquals(host.Children[0], _shell))
+                        return;
+                    path = _shell.CurrentPath;
                     if (_shell != null)
                     {
                         // The old shell is detached here, and _shell is reassigned below rather

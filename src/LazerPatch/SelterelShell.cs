@@ -217,6 +217,8 @@ namespace Selterel.LazerPatch
             return base.OnKeyDown(e);
         }
 
+        internal string CurrentPath => _path;
+
         public void Navigate(string path, bool pushHistory = true)
         {
             path = Normalize(path);

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
 using osu.Framework.Graphics;
 using osu.Framework.Graphics.Sprites;
@@ -142,13 +143,22 @@ public class HookTests
     });
 
     [Fact]
-    public void A_tabbed_overlay_gets_a_new_shell_as_its_child_on_the_same_path() => Screen.OnGameThread(() =>
+    public void A_tabbed_overlay_gets_a_new_shell_as_its_child_on_the_same_path_and_keeps_it_while_the_user_moves_on_or_closes() => Screen.OnGameThread(() =>
     {
         var screen = Screen.Open("/leaderboard");
         var first = screen.Shell;
         screen.RunUntil(() => screen.Overlay.Children.Count == 1 && screen.Overlay.Children[0] is SelterelShell shell && shell != first, 5);
         screen.Loaded();
         screen.InOrder("Rankings", "1st", "[PL] Alice [AAA]");
+
+        screen.Click("[DE] Bob");
+        var clock = Stopwatch.StartNew();
+        screen.RunUntil(() => clock.Elapsed > TimeSpan.FromSeconds(0.7));
+        Assert.Equal(["#2"], screen.After("GLOBAL", 1));
+        screen.Click("Close");
+        clock.Restart();
+        screen.RunUntil(() => clock.Elapsed > TimeSpan.FromSeconds(0.7));
+        Assert.Null(screen.Shell);
     });
 
     [Fact]
