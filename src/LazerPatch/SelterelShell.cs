@@ -496,7 +496,7 @@ namespace Selterel.LazerPatch
 
         private async Task LoadProfileAsync(string idOrName, CancellationToken ct)
         {
-            var key = Uri.EscapeDataString(idOrName);
+            var key = Uri.EscapeDataString(Uri.UnescapeDataString(idOrName));
             var url = int.TryParse(idOrName, out _)
                 ? $"{SelterelNativeOverlay.ApiRoot}/user/{key}"
                 : $"{SelterelNativeOverlay.ApiRoot}/user/{key}?key=username";

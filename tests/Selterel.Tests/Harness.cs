@@ -243,7 +243,7 @@ public static class TestData
         var players = Enumerable.Range(1, 24).Select(id => new
         {
             user_id = id,
-            username = id switch { Editor => "Alice", Player => "Bob", _ => $"Player{id:00}" },
+            username = id switch { Editor => "Alice", Player => "Bob", _ => $"Player {id:00}" },
             country_code = id % 2 == 0 ? "DE" : "PL",
             clan_tag = id == Editor ? "AAA" : "",
             description = "",

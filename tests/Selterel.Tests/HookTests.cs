@@ -25,10 +25,10 @@ public class HookTests
     public void Rankings_list_players_by_pp_reorder_by_ranked_score_page_and_fall_back_to_all_families() => Screen.OnGameThread(() =>
     {
         var screen = Screen.Show("/leaderboard");
-        screen.InOrder("1st", "[PL] Alice [AAA]", "1456pp", "98.76%", "2nd", "[DE] Bob", "1218pp", "98.76%", "3rd", "[PL] Player03");
+        screen.InOrder("1st", "[PL] Alice [AAA]", "1456pp", "98.76%", "2nd", "[DE] Bob", "1218pp", "98.76%", "3rd", "[PL] Player 03");
 
         screen.Click("Ranked score");
-        screen.InOrder("1st", "[DE] Bob", "2nd", "[PL] Alice [AAA]", "3rd", "[DE] Player24");
+        screen.InOrder("1st", "[DE] Bob", "2nd", "[PL] Alice [AAA]", "3rd", "[DE] Player 24");
 
         screen.Click("Next");
         screen.Contains("osu! · Ranked score · page 2");
@@ -94,21 +94,21 @@ public class HookTests
     public void Home_lists_friends_or_top_players_the_players_online_and_searches_users() => Screen.OnGameThread(() =>
     {
         var screen = Screen.Show("/friends");
-        screen.InOrder("Bob", "#2", "Player03", "#3", "2 friends");
+        screen.InOrder("Bob", "#2", "Player 03", "#3", "2 friends");
 
         screen.Click("Currently online");
         screen.InOrder("Alice", "online", "Bob", "online", "2 online");
-        Assert.DoesNotContain("Player03", screen.Texts);
+        Assert.DoesNotContain("Player 03", screen.Texts);
 
         screen.Click("User search");
         var box = screen.Find<OsuTextBox>();
         box.TriggerEvent(new KeyDownEvent(Key.Enter));
         screen.Contains("Enter a username and press Enter");
         Assert.DoesNotContain("Loading...", screen.Texts);
-        box.Text = "Bob";
+        box.Text = "Player 03";
         box.TriggerEvent(new KeyDownEvent(Key.Enter));
         screen.Loaded();
-        Assert.Equal(["#2"], screen.After("GLOBAL", 1));
+        Assert.Equal(["#3"], screen.After("GLOBAL", 1));
 
         using var refusing = new Server(TestData.Build(friends: false));
         var fallback = Screen.Show("/friends", refusing);
