@@ -838,8 +838,8 @@ namespace Selterel.LazerPatch
             {
                 try
                 {
-                    var permissionsDoc = JsonDocument.Parse(permissionsJson).RootElement;
-                    canEditStatus = permissionsDoc.GetProperty("allowed").GetBoolean();
+                    using var permissionsDoc = JsonDocument.Parse(permissionsJson);
+                    canEditStatus = permissionsDoc.RootElement.GetProperty("allowed").GetBoolean();
                 }
                 catch
                 {
