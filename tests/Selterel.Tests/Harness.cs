@@ -162,6 +162,12 @@ public sealed class Screen
         }
     }
 
+    public void RunFor(double seconds)
+    {
+        var clock = Stopwatch.StartNew();
+        RunUntil(() => clock.Elapsed > TimeSpan.FromSeconds(seconds));
+    }
+
     public void Loaded() => RunUntil(() => !Texts.Contains("Loading..."));
 
     /// <summary>

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using osu.Framework.Graphics;
 using osu.Framework.Graphics.Sprites;
@@ -152,12 +151,10 @@ public class HookTests
         screen.InOrder("Rankings", "1st", "[PL] Alice [AAA]");
 
         screen.Click("[DE] Bob");
-        var clock = Stopwatch.StartNew();
-        screen.RunUntil(() => clock.Elapsed > TimeSpan.FromSeconds(0.7));
+        screen.RunFor(0.7);
         Assert.Equal(["#2"], screen.After("GLOBAL", 1));
         screen.Click("Close");
-        clock.Restart();
-        screen.RunUntil(() => clock.Elapsed > TimeSpan.FromSeconds(0.7));
+        screen.RunFor(0.7);
         Assert.Null(screen.Shell);
     });
 
