@@ -41,14 +41,15 @@ public static partial class SelterelNativeOverlay
     {
         get
         {
-                    // A non-blank SELTEREL_API_ROOT wins, with trailing slashes stripped so
-                    // appended "/api/..." paths do not get a double slash.
-                    var overridden = Environment.GetEnvironmentVariable("SELTEREL_API_ROOT");
-                    if (!string.IsNullOrWhiteSpace(overridden)) 
-                        return overridden.TrimEnd('/');
-                    return "https://api.game.example";
-                }
+            // A non-blank SELTEREL_API_ROOT wins, with trailing slashes stripped so
+            // appended "/api/..." paths do not get a double slash.
+            var overridden = Environment.GetEnvironmentVariable("SELTEREL_API_ROOT");
+            if (!string.IsNullOrWhiteSpace(overridden))
+                return overridden.TrimEnd('/');
+            return "https://api.game.example";
+        }
     }
+
     public static bool TryShow(object overlay, string path)
     {
         if (overlay is not Container host) return false;
