@@ -90,15 +90,15 @@ namespace Selterel.LazerPatch
                 var mapping = mappingField?.GetValue(panel);
                 var set = mapping?.GetType().GetProperty("BeatmapSet")?.GetValue(mapping);
                 var setId = Convert.ToInt32(set?.GetType().GetProperty("OnlineID")?.GetValue(set) ?? 0);
-                var overlayField = panel.GetType().GetProperty("beatmapOverlay", BindingFlags.NonPublic | BindingFlags.Instance);
-                var overlay = overlayField?.GetValue(panel);
+                var overlayProperty = panel.GetType().GetProperty("beatmapOverlay", BindingFlags.NonPublic | BindingFlags.Instance);
+                var overlay = overlayProperty?.GetValue(panel);
                 // Without an online set id or an overlay to open, no item is added.
                 if (setId <= 0 || overlay == null)
                     return;
 
                 int beatmapId = 0;
-                var songSelectField = panel.GetType().GetProperty("songSelect", BindingFlags.NonPublic | BindingFlags.Instance);
-                var songSelect = songSelectField?.GetValue(panel);
+                var songSelectProperty = panel.GetType().GetProperty("songSelect", BindingFlags.NonPublic | BindingFlags.Instance);
+                var songSelect = songSelectProperty?.GetValue(panel);
                 var beatmapBindable = songSelect?.GetType().GetProperty("Beatmap")?.GetValue(songSelect);
                 var beatmapValue = beatmapBindable?.GetType().GetProperty("Value")?.GetValue(beatmapBindable);
                 var beatmapInfo = beatmapValue?.GetType().GetProperty("BeatmapInfo")?.GetValue(beatmapValue);
