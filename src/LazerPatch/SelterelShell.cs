@@ -456,7 +456,6 @@ namespace Selterel.LazerPatch
                             userId = uid;
                     }
 
-                    var cap = userId;
                     var countryCode = user.ValueKind == JsonValueKind.Object && user.TryGetProperty("country_code", out var cc) ? cc.GetString() ?? "" : "";
                     var clanTag = user.ValueKind == JsonValueKind.Object && user.TryGetProperty("clan_tag", out var tag) ? tag.GetString() ?? "" : "";
                     _body.Add(LeaderboardRow(
@@ -468,7 +467,7 @@ namespace Selterel.LazerPatch
                         acc,
                         plays,
                         ranked,
-                        cap > 0 ? () => Navigate($"/profile/{cap}") : null));
+                        userId > 0 ? () => Navigate($"/profile/{userId}") : null));
                 }
 
                 var total = GetInt(doc.RootElement, "total_count");
@@ -1047,8 +1046,7 @@ namespace Selterel.LazerPatch
                             var target = item.TryGetProperty("target", out var t) ? t : item.TryGetProperty("user", out var u) ? u : item;
                             var name = target.TryGetProperty("username", out var n) ? n.GetString() ?? "?" : "?";
                             var id = target.TryGetProperty("id", out var ie) && ie.TryGetInt32(out var tid) ? tid : 0;
-                            var cap = id;
-                            _body.Add(RowCard(name, "#" + id, cap > 0 ? () => Navigate($"/profile/{cap}") : null));
+                            _body.Add(RowCard(name, "#" + id, id > 0 ? () => Navigate($"/profile/{id}") : null));
                         }
                     }
                     if (rows == 0)
@@ -1080,8 +1078,7 @@ namespace Selterel.LazerPatch
                                 if (user.TryGetProperty("id", out var ie) && ie.TryGetInt32(out var uid))
                                     id = uid;
                             }
-                            var cap = id;
-                            _body.Add(RowCard(name, $"{pp:0}pp · #{id}", cap > 0 ? () => Navigate($"/profile/{cap}") : null));
+                            _body.Add(RowCard(name, $"{pp:0}pp · #{id}", id > 0 ? () => Navigate($"/profile/{id}") : null));
                         }
                         SetStatus($"{rows} players (fallback)");
                         return;
@@ -1405,10 +1402,9 @@ namespace Selterel.LazerPatch
 
             foreach (var mode in new[] { "Standard", "RelaxStandard", "AutopilotStandard", "CatchTheBeat", "Taiko", "Mania" })
             {
-                var captured = mode;
                 tabs.Add(TabChip(ModeLabel(mode), _ruleset == mode, () =>
                 {
-                    _ruleset = captured;
+                    _ruleset = mode;
                     Navigate(_path, pushHistory: false);
                 }));
             }
