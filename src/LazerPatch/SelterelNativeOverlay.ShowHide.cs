@@ -63,7 +63,7 @@ public static partial class SelterelNativeOverlay
             {
                 // At most one shell exists; the old one is detached and disposed before a new one
                 // is built.
-                if (_shell != null) { try { ((_shell.Parent as Container))?.Remove(_shell, true); } catch { } _shell = null; }
+                if (_shell != null) { try { (_shell.Parent as Container)?.Remove(_shell, true); } catch { } _shell = null; }
                 var container = host;
                 try
                 {
@@ -115,7 +115,7 @@ public static partial class SelterelNativeOverlay
             {
                 if (_shell != null)
                 {
-                    try { ((_shell.Parent as Container))?.Remove(_shell, true); } catch { }
+                    try { (_shell.Parent as Container)?.Remove(_shell, true); } catch { }
                     _shell = null;
                 }
                 _lastOverlay = null;
